@@ -200,7 +200,7 @@ namespace BepInEx.Configuration
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, text.ToString(), Encoding.UTF8);
+            File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
         /// <summary>
