@@ -128,7 +128,7 @@ namespace Selrovan.RandomInteriors.Tests
             Assert.True(RuntimeRegistry.IsReady);
         }
 
-        internal static string[] Sorted(string[] lines)
+        private static string[] Sorted(string[] lines)
         {
             System.Array.Sort(lines, System.StringComparer.Ordinal);
             return lines;
