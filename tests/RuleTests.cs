@@ -52,7 +52,7 @@ namespace Selrovan.RandomInteriors.Tests
                 "[ interiors ]\nFacility - Global ID 0 = exclude interior from randomization\nMansion - Global ID 1 = Banana\n" +
                 "[Moons]\nRocky - Level1Rocky - Moon Index 0 = ONLY RANDOMIZE NATIVE INTERIORS\n");
 
-            string[] config = File.ReadAllLines(world.ConfigPath);
+            string[] config = world.ConfigLines;
             Assert.Contains("Facility - Global ID 0 = Exclude", config);
             Assert.Contains("Mansion - Global ID 1 = Include", config);
             Assert.Contains("Rocky - Level1Rocky - Moon Index 0 = NativeOnly", config);
