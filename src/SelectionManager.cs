@@ -264,7 +264,7 @@ namespace Selrovan.RandomInteriors
                 return false;
             }
 
-            if (moon.Config == null || moon.Config.Value == RuntimeRegistry.MoonSetting.DoNotRandomize)
+            if (moon.Config != null && moon.Config.Value == RuntimeRegistry.MoonSetting.DoNotRandomize)
             {
                 Plugin.Log.LogInfo("[Random Interiors] Moon '" + moon.Name + "' is not randomized; its native interior selection will be used.");
                 return false;
