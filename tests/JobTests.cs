@@ -29,13 +29,16 @@ namespace Selrovan.RandomInteriors.Tests
         [Fact]
         public void OlderConfigValuesBecomeSymbols()
         {
+            // Sentences compare ignoring case, and text that is neither a sentence nor a symbol
+            // leaves the default.
             World world = new World(
-                "[Interiors]\nFacility - Global ID 0 = Exclude Interior From Randomization\nMansion - Global ID 1 = Exclude\n" +
-                "[Moons]\nRocky - Level1Rocky - Moon Index 0 = Don't Randomize on This Moon\nMarsh - Level2Marsh - Moon Index 1 = Only Randomize Native Interiors\nDune - Level3Dune - Moon Index 2 = NativeOnly\n");
+                "[ interiors ]\nFacility - Global ID 0 = exclude interior from randomization\nMansion - Global ID 1 = Exclude\nMineshaft - Global ID 4 = Banana\n" +
+                "[Moons]\nRocky - Level1Rocky - Moon Index 0 = Don't Randomize on This Moon\nMarsh - Level2Marsh - Moon Index 1 = ONLY RANDOMIZE NATIVE INTERIORS\nDune - Level3Dune - Moon Index 2 = NativeOnly\n");
 
             string[] config = world.ConfigLines;
             Assert.Contains("Facility - Global ID 0 = Exclude", config);
             Assert.Contains("Mansion - Global ID 1 = Exclude", config);
+            Assert.Contains("Mineshaft - Global ID 4 = Include", config);
             Assert.Contains("Rocky - Level1Rocky - Moon Index 0 = DoNotRandomize", config);
             Assert.Contains("Marsh - Level2Marsh - Moon Index 1 = NativeOnly", config);
             Assert.Contains("Dune - Level3Dune - Moon Index 2 = NativeOnly", config);

@@ -8,8 +8,8 @@ using Xunit;
 namespace Selrovan.RandomInteriors.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on: the seed layout, the config keys, the legacy conversion,
-    /// the no-repeat cycle's filter and the error paths of generation.
+    /// The rules that the jobs rest on: the seed layout, the config keys, the no-repeat cycle's
+    /// filter and the error paths of generation.
     /// </summary>
     public class RuleTests
     {
@@ -43,19 +43,6 @@ namespace Selrovan.RandomInteriors.Tests
             string[] expected = { "Caf - Global ID 0", "Unnamed - Global ID 1", "Unnamed DungeonFlow 2 - Global ID 2", new string('A', 180), new string('A', 180) + " - 2" };
             Assert.Equal(expected, RuntimeRegistry.Interiors.Select(delegate(RuntimeRegistry.InteriorInfo interior) { return interior.ConfigKey; }));
             Assert.Equal("Unnamed Moon 0 - no scene name - Moon Index 0", RuntimeRegistry.Moons[0].ConfigKey);
-        }
-
-        [Fact]
-        public void LegacyConversionIgnoresCaseAndLeavesUnknownTextAtTheDefault()
-        {
-            World world = new World(
-                "[ interiors ]\nFacility - Global ID 0 = exclude interior from randomization\nMansion - Global ID 1 = Banana\n" +
-                "[Moons]\nRocky - Level1Rocky - Moon Index 0 = ONLY RANDOMIZE NATIVE INTERIORS\n");
-
-            string[] config = world.ConfigLines;
-            Assert.Contains("Facility - Global ID 0 = Exclude", config);
-            Assert.Contains("Mansion - Global ID 1 = Include", config);
-            Assert.Contains("Rocky - Level1Rocky - Moon Index 0 = NativeOnly", config);
         }
 
         [Fact]
