@@ -381,11 +381,9 @@ namespace Selrovan.RandomInteriors
 
                 for (int i = 0; i < text.Length; i++)
                 {
-                    // The multiplier is 31 only because it reuses MarkerBit, so changing the
-                    // marker position would also change every selection. The hash depends only on
-                    // the characters, so the host gets the same result for the same moon name
-                    // every time.
-                    hash = (hash * MarkerBit) + text[i];
+                    // The hash depends only on the characters, so the host gets the same result
+                    // for the same moon name every time.
+                    hash = (hash * 31) + text[i];
                 }
                 return hash;
             }
