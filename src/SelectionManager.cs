@@ -66,7 +66,7 @@ namespace Selrovan.RandomInteriors
             // Setting bit 31 makes every encoded seed negative, which marks it as already carrying
             // a choice. Example: seed 1234567 keeps its low 19 bits (185991), and ID 5 becomes 5
             // << 19 = 2621440. The result is -2147483648 + 2621440 + 185991 = -2144676217.
-            return unchecked((int)(0x80000000) | ((globalInteriorId & IndexMask) << SeedBits) | (sourceSeed & SeedMask));
+            return (1 << MarkerBit) | ((globalInteriorId & IndexMask) << SeedBits) | (sourceSeed & SeedMask);
         }
 
         internal static int DecodeInteriorId(int encodedSeed)
