@@ -208,19 +208,17 @@ namespace Selrovan.RandomInteriors
                 ? explicitEncodedSeed
                 : (StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0);
 
-            bool alreadyEncoded = IsEncodedSeed(rawSeed);
             int selectedGlobalId = -1;
 
             // Check the order here. An already encoded seed always wins, so a repeated run never
             // picks a second time. Next, the host reuses a pick it stored earlier for this seed
             // and moon. Only after that does it pick fresh.
-            if (alreadyEncoded)
+            if (IsEncodedSeed(rawSeed))
             {
                 selectedGlobalId = DecodeInteriorId(rawSeed);
             }
             else if (isServer && TryGetPendingHostSelection(rawSeed, moonInstanceId, out selectedGlobalId))
             {
-                alreadyEncoded = true;
                 int pendingEncodedSeed = EncodeSeed(rawSeed, selectedGlobalId);
                 if (StartOfRound.Instance != null)
                 {
@@ -237,7 +235,6 @@ namespace Selrovan.RandomInteriors
                 {
                     return false;
                 }
-                alreadyEncoded = true;
                 rawSeed = computedEncodedSeed;
                 if (StartOfRound.Instance != null)
                 {
