@@ -569,8 +569,8 @@ namespace Selrovan.RandomInteriors
                 char c = cleaned[i];
                 // Only ASCII letters and digits count. "Café" becomes "Caf_", and the trailing '_'
                 // is then trimmed, giving "Caf".
-                bool letter = c >= 'A' && c <= 'Z' || c >= 'a' && c <= 'z' || c >= '0' && c <= '9';
-                bool allowed = letter || c == ' ' || c == '-' || c == '_' || c == '.';
+                bool letterOrDigit = c >= 'A' && c <= 'Z' || c >= 'a' && c <= 'z' || c >= '0' && c <= '9';
+                bool allowed = letterOrDigit || c == ' ' || c == '-' || c == '_' || c == '.';
                 builder.Append(allowed ? c : '_');
             }
 
