@@ -309,7 +309,7 @@ namespace Selrovan.RandomInteriors
                 // never overwritten. A stored sentence such as "Exclude Interior From
                 // Randomization" becomes Exclude. "Include Interior In Randomization" rewrites
                 // Include to Include, so nothing changes.
-                if (TryConvertLegacyInteriorSetting(legacyValue, out legacy) && string.Equals(config.Value.ToString(), InteriorSetting.Include.ToString(), StringComparison.OrdinalIgnoreCase) && !string.Equals(legacyValue, InteriorSetting.Include.ToString(), StringComparison.OrdinalIgnoreCase))
+                if (TryConvertLegacyInteriorSetting(legacyValue, out legacy) && config.Value == InteriorSetting.Include && !string.Equals(legacyValue, InteriorSetting.Include.ToString(), StringComparison.OrdinalIgnoreCase))
                 {
                     config.Value = legacy;
                 }
@@ -341,7 +341,7 @@ namespace Selrovan.RandomInteriors
                 MoonSetting legacy;
                 // Same one-time rule as for interiors: only a default Randomize is replaced, and
                 // only when the stored text is not the literal "Randomize".
-                if (TryConvertLegacyMoonSetting(legacyValue, out legacy) && string.Equals(config.Value.ToString(), MoonSetting.Randomize.ToString(), StringComparison.OrdinalIgnoreCase) && !string.Equals(legacyValue, MoonSetting.Randomize.ToString(), StringComparison.OrdinalIgnoreCase))
+                if (TryConvertLegacyMoonSetting(legacyValue, out legacy) && config.Value == MoonSetting.Randomize && !string.Equals(legacyValue, MoonSetting.Randomize.ToString(), StringComparison.OrdinalIgnoreCase))
                 {
                     config.Value = legacy;
                 }
